@@ -293,7 +293,6 @@ namespace RobinInstaller
 				arpInfo = tempStr.Split((char)29);
 				sr.Close();
 				sr = null;
-				scr.Join();
 			}
 			catch
 			{	if (sr != null)
