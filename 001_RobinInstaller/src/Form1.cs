@@ -336,13 +336,16 @@ namespace RobinInstaller
 
 		private void button2_Click(object sender, System.EventArgs e)
 		{	
+			// Mono's dialog throws on a root folder with no path.
+			if (Environment.GetFolderPath(menudir.RootFolder) == "")
+				menudir.RootFolder = Environment.SpecialFolder.LocalApplicationData;
 			if (menudir.ShowDialog(this) == DialogResult.OK)
 			{
 				// Shows the Programs folder under the same display prefix that CreateMenuDir skips
-				// as its first two parts.
+				// as its first two parts, with '\\' between all parts, as CreateMenuDir splits on it.
 				textBox2.Text = menudir.SelectedPath.Replace(
-						Environment.GetFolderPath(Environment.SpecialFolder.Programs),
-						@"Главное меню\Программы");
+						GetProgramsFolder(),
+						@"Главное меню\Программы").Replace('/', '\\');
 				if (textBox2.Text[textBox2.Text.Length-1] != '\\')
 					textBox2.Text += @"\";
 				string namenospace = appName.Replace(" ", "");
@@ -674,7 +677,7 @@ namespace RobinInstaller
 				// creates the current path before extending it, so the final menuDir is
 				// "...\Programs\App\".
 				dirEntries = menuDir.Split('\\');
-				curDir = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
+				curDir = GetProgramsFolder();
 				for (int i = 2; i < dirEntries.Length; i++)
 				{	if (!System.IO.Directory.Exists(curDir))
 					{	System.IO.Directory.CreateDirectory(curDir);
@@ -843,6 +846,11 @@ namespace RobinInstaller
 			}
 			if (step > 0 && flag_dir)
 				DelDir(appDir, true);
+			step = 0;
+			flag_dir = false;
+			flag_menu_dir = false;
+			Cursor = Cursors.Arrow;
+			Enabled = true;
 		}
 		
 		/// <summary>
@@ -858,8 +866,19 @@ namespace RobinInstaller
 				System.IO.Directory.Delete(path);
 		}
 		
+		/// <summary>
+		/// The Start menu's Programs folder, or, where that has no path (Mono outside Windows),
+		/// the desktop's applications folder.
+		/// </summary>
+		private static string	GetProgramsFolder()
+		{	string	dir = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
+			if (dir == "")
+				dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "applications");
+			return dir;
+		}
+		
 		byte		GetRegMode(string s, ref string path)
-		{	path = s.Substring(s.IndexOf('\\'));
+		{	path = s.Substring(s.IndexOf('\\') + 1);
 			if (s.IndexOf("HKEY_LOCAL_MACHINE") != -1)
 				return 1; //HKLM;
 			if (s.IndexOf("HKEY_CURRENT_USER") != -1)
