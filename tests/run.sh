@@ -119,7 +119,7 @@ test_install_and_uninstall() {
 	check "install: data files removed" absent "$PKG/install.script.ri" "$PKG/uninstall.exe"
 	start "$APP" uninstall.exe
 	click "Деинсталлировать"
-	answer "Частичный успех"
+	check "uninstall: success box" answer "Успех"
 	check "uninstall: process ends" ended "$PID"
 	check "uninstall: files, shortcuts and keys removed" absent "$APP/sub" "$APP/app.txt" "$APP/uninstall.script.ri" \
 		"$MENU" "$HOME/Desktop/Запуск Sample App.lnk" "$T/reg/LocalMachine/$KEY" "$HOME/.mono/registry/CurrentUser/software/robinsample"
@@ -137,6 +137,19 @@ test_rollback() {
 		"$T/reg/LocalMachine/$KEY" "$HOME/.mono/registry/CurrentUser/software/robinsample"
 	click "Установить"
 	check "rollback: form enabled again" answer "Ошибка"
+	finish
+}
+
+test_rollback_into_existing_folders() {
+	fresh; data "$SCRIPT"
+	mkdir -p "$APP" "$MENU/old"; echo x > "$APP/x.txt"; echo x > "$MENU/x.txt"
+	install_form "$APP"
+	click "Установить"
+	answer "Вопрос"
+	check "rollback into existing: error box" answer "Ошибка"
+	check "rollback into existing: unzipped files and links removed" absent "$APP/app.txt" "$APP/sub" \
+		"$MENU/Readme.lnk" "$MENU/Sample App.lnk"
+	check "rollback into existing: what was there stays" [ -f "$APP/x.txt" -a -f "$MENU/x.txt" -a -d "$MENU/old" ]
 	finish
 }
 

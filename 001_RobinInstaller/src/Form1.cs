@@ -241,13 +241,15 @@ namespace RobinInstaller
 			scr.Start();
 		
 			System.IO.StreamReader	sr = null;
+			ICSharpCode.SharpZipLib.Zip.ZipInputStream	s = null;
+			System.IO.FileStream	streamWriter = null;
 			try
 			{
 				string	tempFilesList = "", curDir = Application.StartupPath + @"\";
 				// "data" and install.script.ri are opened relative to the current directory, but
 				// entries are written under the startup path. Every extracted path goes into
 				// tempFiles so that DeleteTemp can remove it later.
-				ICSharpCode.SharpZipLib.Zip.ZipInputStream	s = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(System.IO.File.OpenRead("data"));
+				s = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(System.IO.File.OpenRead("data"));
 				ICSharpCode.SharpZipLib.Zip.ZipEntry		theEntry;
 				while ((theEntry = s.GetNextEntry()) != null)
 				{	CheckEntryPath(curDir, theEntry.Name);
@@ -259,7 +261,7 @@ namespace RobinInstaller
 						}
 					}
 					tempFilesList += curDir + theEntry.Name + (char)29;
-					System.IO.FileStream	streamWriter = System.IO.File.Create(curDir + theEntry.Name);
+					streamWriter = System.IO.File.Create(curDir + theEntry.Name);
 					int						size = 2084;
 					byte[]					data = new byte[2048];
 					while (true)
@@ -297,6 +299,10 @@ namespace RobinInstaller
 			catch
 			{	if (sr != null)
 					sr.Close();
+				if (streamWriter != null)
+					streamWriter.Close();
+				if (s != null)
+					s.Close();
 				startDone = true;
 				while (!scr.Join(100))
 					Application.DoEvents();
@@ -545,8 +551,9 @@ namespace RobinInstaller
 				reg = Microsoft.Win32.Registry.LocalMachine;
 				// arpInfo entries are "key=value" in a fixed order. Only the value is used; the
 				// key text is ignored.
-				KEY = reg.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall", true);
-				KEY = KEY.CreateSubKey(appCLSID);
+				reg = reg.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall", true);
+				KEY = reg.CreateSubKey(appCLSID);
+				reg.Close();
 				KEY.SetValue("Comments", ApplyMetaWord(arpInfo[0].Split('=')[1]));
 				KEY.SetValue("Contact", ApplyMetaWord(arpInfo[1].Split('=')[1]));
 				KEY.SetValue("DisplayIcon", ApplyMetaWord(arpInfo[2].Split('=')[1]));
@@ -614,17 +621,23 @@ namespace RobinInstaller
 		}
 		
 		int		CreateDesctopShortcut()
-		{	if (checkBox1.Checked)
-			{	IWshRuntimeLibrary.WshShell			wsh = new IWshRuntimeLibrary.WshShellClass() as IWshRuntimeLibrary.WshShell;
-				IWshRuntimeLibrary.IWshShortcut		sc;
-				sc = wsh.CreateShortcut(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) +
-													@"\Запуск " + appName + ".lnk") as IWshRuntimeLibrary.IWshShortcut;
-				sc.TargetPath = appDir + appExe;
-					sc.WindowStyle = 1;
-					sc.WorkingDirectory = appDir;
-				// ", 0" selects the first icon in the exe.
-				sc.IconLocation = appDir + appExe + ", 0";
-				sc.Save();
+		{	try
+			{	if (checkBox1.Checked)
+				{	IWshRuntimeLibrary.WshShell			wsh = new IWshRuntimeLibrary.WshShellClass() as IWshRuntimeLibrary.WshShell;
+					IWshRuntimeLibrary.IWshShortcut		sc;
+					sc = wsh.CreateShortcut(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) +
+														@"\Запуск " + appName + ".lnk") as IWshRuntimeLibrary.IWshShortcut;
+					sc.TargetPath = appDir + appExe;
+						sc.WindowStyle = 1;
+						sc.WorkingDirectory = appDir;
+					// ", 0" selects the first icon in the exe.
+					sc.IconLocation = appDir + appExe + ", 0";
+					sc.Save();
+				}
+			}
+			catch
+			{	MessageBox.Show(this, "Ошибка создания ярлыка на Рабочем Столе", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				return 1;
 			}
 			return 0;
 		}
@@ -696,9 +709,11 @@ namespace RobinInstaller
 		
 		int		UnzipApp()
 		{	string		files = "";
+			ICSharpCode.SharpZipLib.Zip.ZipInputStream	s = null;
+			System.IO.FileStream	streamWriter = null;
 			try
 			{
-				ICSharpCode.SharpZipLib.Zip.ZipInputStream	s = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(System.IO.File.OpenRead("core"));
+				s = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(System.IO.File.OpenRead("core"));
 				ICSharpCode.SharpZipLib.Zip.ZipEntry		theEntry;
 				string						tempDir = "";
 				while ((theEntry = s.GetNextEntry()) != null)
@@ -711,7 +726,7 @@ namespace RobinInstaller
 						}
 					}
 					files += appDir + theEntry.Name + (char)29;
-					System.IO.FileStream	streamWriter = System.IO.File.Create(appDir + theEntry.Name);
+					streamWriter = System.IO.File.Create(appDir + theEntry.Name);
 					int						size = 2084;
 					byte[]					data = new byte[2048];
 					while (true)
@@ -730,7 +745,11 @@ namespace RobinInstaller
 				return 1;
 			}
 			finally
-			{	if (files.Length > 0)
+			{	if (streamWriter != null)
+					streamWriter.Close();
+				if (s != null)
+					s.Close();
+				if (files.Length > 0)
 				{	files = files.Remove(files.Length-1, 1);
 					appFiles = files.Split((char)29);
 				}
@@ -821,16 +840,17 @@ namespace RobinInstaller
 			}
 			if (step > 4)
 				System.IO.File.Delete(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) + @"\Запуск " + appName + ".lnk");
-			// Subfolders of the menu folder are removed. The folder itself is left but emptied.
+			// The links that this run saved are removed. appSC[0] is the menu folder, which goes
+			// below only when this run created it.
 			if (step > 3)
-			{	foreach (string file in System.IO.Directory.GetDirectories(menuDir))
-					DelDir(file, true);
-				DelDir(menuDir, false);
+			{	for (qq = 1; qq < appSC.Length; qq++)
+					System.IO.File.Delete(appSC[qq]);
 			}
 			if (step > 2 && flag_menu_dir)
 				DelDir(menuDir, true);
+			// In reverse, so files are deleted before the folders recorded ahead of them.
 			if (step > 1)
-			{	for (qq = 0;qq < appFiles.Length; qq++)
+			{	for (qq = appFiles.Length-1; qq >= 0; qq--)
 				{	if (appFiles[qq][0] != '!' && appFiles[qq][0] != '?')
 						System.IO.File.Delete(appFiles[qq]);
 					else

@@ -242,7 +242,6 @@ namespace RobinUninstall
 			string[] dirs = Directory.GetDirectories( Application.StartupPath );
 			if( dirs.Length > 0 )
 				noFullDel = true;
-			noFullDel = true;
 			if( noFullDel )
 			{
 				// Makes sure a files section exists, so the program folder can be inserted right
