@@ -6,8 +6,8 @@ cd "$(dirname "$0")/.."
 dotnet build RobinInstaller.slnx
 rm -rf package
 mkdir package
-cp 001_RobinInstaller/bin/Debug/net48/*.exe 001_RobinInstaller/bin/Debug/net48/*.dll package/
-python3 -m zipfile -c package/data sample/install.script.ri 002_RobinUninstall/bin/Debug/net48/uninstall.exe
+cp RobinInstaller/bin/Debug/net48/*.exe RobinInstaller/bin/Debug/net48/*.dll package/
+python3 -m zipfile -c package/data sample/install.script.ri RobinUninstall/bin/Debug/net48/uninstall.exe
 python3 -m zipfile -c package/core sample/core/*
 sh stubs/profile.sh
 cd package

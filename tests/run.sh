@@ -4,8 +4,8 @@
 cd "$(dirname "$0")/.." || exit 1
 ROOT=$PWD
 dotnet build RobinInstaller.slnx -nologo -v q || exit 1
-BIN=$ROOT/001_RobinInstaller/bin/Debug/net48
-UNINSTALL=$ROOT/002_RobinUninstall/bin/Debug/net48/uninstall.exe
+BIN=$ROOT/RobinInstaller/bin/Debug/net48
+UNINSTALL=$ROOT/RobinUninstall/bin/Debug/net48/uninstall.exe
 SCRIPT=$ROOT/sample/install.script.ri
 KEY=software/microsoft/windows/currentversion/uninstall/{5a1e2b3c-0000-4000-8000-000000000001}
 passed=0 failed=0
