@@ -19,8 +19,8 @@ namespace RobinInstaller
 		private System.Windows.Forms.Label label3;
 		private System.Windows.Forms.CheckBox checkBox1;
 		private System.Windows.Forms.Button button3;
-		private System.Windows.Forms.FolderBrowserDialog appdir;
-		private System.Windows.Forms.FolderBrowserDialog menudir;
+		private System.Windows.Forms.FolderBrowserDialog appDirDialog;
+		private System.Windows.Forms.FolderBrowserDialog menuDirDialog;
 		/// <summary>
 		/// Required designer variable.
 		/// </summary>
@@ -33,7 +33,7 @@ namespace RobinInstaller
 		/// assignments and the "step &gt; n" checks in Rewind in the same order.
 		/// </summary>
 		int					step;		//  0 - nothing done
-						//  1 - appdir created
+						//  1 - appDir created
 						//  2 - app unziped
 						//  3 - menu dir created
 						//  4 - menu shortcuts done
@@ -106,8 +106,8 @@ namespace RobinInstaller
 			this.label3 = new System.Windows.Forms.Label();
 			this.checkBox1 = new System.Windows.Forms.CheckBox();
 			this.button3 = new System.Windows.Forms.Button();
-			this.appdir = new System.Windows.Forms.FolderBrowserDialog();
-			this.menudir = new System.Windows.Forms.FolderBrowserDialog();
+			this.appDirDialog = new System.Windows.Forms.FolderBrowserDialog();
+			this.menuDirDialog = new System.Windows.Forms.FolderBrowserDialog();
 			this.SuspendLayout();
 			// 
 			// label1
@@ -186,13 +186,13 @@ namespace RobinInstaller
 			this.button3.Text = "Установить";
 			this.button3.Click += new System.EventHandler(this.button3_Click);
 			// 
-			// appdir
+			// appDirDialog
 			// 
-			this.appdir.SelectedPath = "C:\\Program Files";
+			this.appDirDialog.SelectedPath = "C:\\Program Files";
 			// 
-			// menudir
+			// menuDirDialog
 			// 
-			this.menudir.RootFolder = System.Environment.SpecialFolder.Programs;
+			this.menuDirDialog.RootFolder = System.Environment.SpecialFolder.Programs;
 			// 
 			// Form1
 			// 
@@ -336,20 +336,20 @@ namespace RobinInstaller
 
 		private void button1_Click(object sender, System.EventArgs e)
 		{
-			if (appdir.ShowDialog(this) == DialogResult.OK)
-				textBox1.Text = appdir.SelectedPath;
+			if (appDirDialog.ShowDialog(this) == DialogResult.OK)
+				textBox1.Text = appDirDialog.SelectedPath;
 		}
 
 		private void button2_Click(object sender, System.EventArgs e)
 		{	
 			// Mono's dialog throws on a root folder with no path.
-			if (Environment.GetFolderPath(menudir.RootFolder) == "")
-				menudir.RootFolder = Environment.SpecialFolder.LocalApplicationData;
-			if (menudir.ShowDialog(this) == DialogResult.OK)
+			if (Environment.GetFolderPath(menuDirDialog.RootFolder) == "")
+				menuDirDialog.RootFolder = Environment.SpecialFolder.LocalApplicationData;
+			if (menuDirDialog.ShowDialog(this) == DialogResult.OK)
 			{
 				// Shows the Programs folder under the same display prefix that CreateMenuDir skips
 				// as its first two parts, with '\\' between all parts, as CreateMenuDir splits on it.
-				textBox2.Text = menudir.SelectedPath.Replace(
+				textBox2.Text = menuDirDialog.SelectedPath.Replace(
 						GetProgramsFolder(),
 						@"Главное меню\Программы").Replace('/', '\\');
 				if (textBox2.Text[textBox2.Text.Length-1] != '\\')
@@ -390,7 +390,7 @@ namespace RobinInstaller
 				return;
 			}
 			step = 4;
-			if (CreateDesctopShortcut() != 0)
+			if (CreateDesktopShortcut() != 0)
 			{	Rewind();
 				return;
 			}
@@ -449,7 +449,7 @@ namespace RobinInstaller
 		int		RegData()
 		{	Microsoft.Win32.RegistryKey	reg;
 			string			path="", name="", val="";
-			byte				TODO;
+			byte				regMode;
 			string			regBackup = "";
 			
 			try
@@ -457,8 +457,8 @@ namespace RobinInstaller
 				// Each entry looks like "{HKLM}\Software\X\Ver=1". Entries with no known hive tag
 				// are skipped.
 				for (int i = 0; i < regStr.Length; i++)
-				{	TODO = GetRegNameAndVal(regStr[i], ref path, ref name, ref val);
-					switch (TODO)
+				{	regMode = GetRegNameAndVal(regStr[i], ref path, ref name, ref val);
+					switch (regMode)
 					{	case 1:
 							reg = Microsoft.Win32.Registry.LocalMachine;
 							break;
@@ -475,7 +475,7 @@ namespace RobinInstaller
 					// Only keys that this loop creates are recorded for rollback and uninstall.
 					// Values written into keys that already existed are not listed.
 					if (KEY == null)
-					{	switch (TODO)
+					{	switch (regMode)
 						{	case 1:
 								regBackup += "HKEY_LOCAL_MACHINE";
 								break;
@@ -525,13 +525,13 @@ namespace RobinInstaller
 			
 			val = tempArr[1];
 			name = tempArr[0];
-			byte	TODO = 0;
+			byte	regMode = 0;
 			if (name.IndexOf("{HKLM}") != -1)
-				TODO = 1;//HKLM;
+				regMode = 1;//HKLM;
 			else if (name.IndexOf("{HKCU}") != -1)
-				TODO = 2;//HKCU;
+				regMode = 2;//HKCU;
 			else if (name.IndexOf("{HKCR}") != -1)
-				TODO = 3;//HKCR;
+				regMode = 3;//HKCR;
 			name = ApplyMetaWord(name);
 			val = ApplyMetaWord(val);
 			int	index = name.LastIndexOf('\\');
@@ -540,7 +540,7 @@ namespace RobinInstaller
 			path = name.Substring(name.IndexOf("\\")+1, index-name.IndexOf("\\")-1);
 			name = name.Substring(index);
 			name = name.Remove(0, 1);
-			return TODO;
+			return regMode;
 		}
 		
 		int		RegUninstall()
@@ -620,7 +620,7 @@ namespace RobinInstaller
 			return 0;
 		}
 		
-		int		CreateDesctopShortcut()
+		int		CreateDesktopShortcut()
 		{	try
 			{	if (checkBox1.Checked)
 				{	IWshRuntimeLibrary.WshShell			wsh = new IWshRuntimeLibrary.WshShellClass() as IWshRuntimeLibrary.WshShell;
@@ -643,12 +643,12 @@ namespace RobinInstaller
 		}
 		
 		int		CreateMenuShortCuts()
-		{	string		notDeleted = "";
+		{	string		shortcutList = "";
 			try
 			{	if (flag_menu_dir)
-					notDeleted = "!" + menuDir + (char)29;
+					shortcutList = "!" + menuDir + (char)29;
 				else
-					notDeleted = "?" + menuDir + (char)29;
+					shortcutList = "?" + menuDir + (char)29;
 				IWshRuntimeLibrary.WshShell			wsh = new IWshRuntimeLibrary.WshShellClass() as IWshRuntimeLibrary.WshShell;
 				IWshRuntimeLibrary.IWshShortcut		sc;
 				for (int i = 0; i < sc_menu.Length; i++)
@@ -657,7 +657,7 @@ namespace RobinInstaller
 					// by (char)30. menuDir ends with a backslash, so plain concatenation works.
 					string[]	scData = sc_menu[i].Split((char)30);
 					sc = wsh.CreateShortcut(menuDir + scData[0] + ".lnk") as IWshRuntimeLibrary.IWshShortcut;
-					notDeleted += menuDir + scData[0] + ".lnk" + (char)29;
+					shortcutList += menuDir + scData[0] + ".lnk" + (char)29;
 					sc.TargetPath = appDir + scData[1];
 						sc.WindowStyle = 1;
 						sc.WorkingDirectory = appDir;
@@ -671,10 +671,10 @@ namespace RobinInstaller
 				return 1;
 			}
 			finally
-			{	if (notDeleted.Length > 0)
-				{	notDeleted = notDeleted.Remove(notDeleted.Length-1, 1);
+			{	if (shortcutList.Length > 0)
+				{	shortcutList = shortcutList.Remove(shortcutList.Length-1, 1);
 					// This runs even on failure, so already saved links stay listed for rollback.
-					appSC = notDeleted.Split((char)29);
+					appSC = shortcutList.Split((char)29);
 				}
 			}
 			return 0;
@@ -808,15 +808,15 @@ namespace RobinInstaller
 		}
 		
 		void		Rewind()
-		{	int		qq;
+		{	int		index;
 			if (step > 5)
 			{	if (appRegs != null && appRegs[0] != null)
-				{	byte	TODO = 0;
+				{	byte	regMode = 0;
 					string	path = "";
 					for (int i = 0; i < appRegs.Length; i++)
-					{	TODO = GetRegMode(appRegs[i], ref path);
+					{	regMode = GetRegMode(appRegs[i], ref path);
 						Microsoft.Win32.RegistryKey	reg;
-						switch (TODO)
+						switch (regMode)
 						{	case 1:
 								reg = Microsoft.Win32.Registry.LocalMachine;
 								break;
@@ -843,24 +843,24 @@ namespace RobinInstaller
 			// The links that this run saved are removed. appSC[0] is the menu folder, which goes
 			// below only when this run created it.
 			if (step > 3)
-			{	for (qq = 1; qq < appSC.Length; qq++)
-					System.IO.File.Delete(appSC[qq]);
+			{	for (index = 1; index < appSC.Length; index++)
+					System.IO.File.Delete(appSC[index]);
 			}
 			if (step > 2 && flag_menu_dir)
 				DelDir(menuDir, true);
 			// In reverse, so files are deleted before the folders recorded ahead of them.
 			if (step > 1)
-			{	for (qq = appFiles.Length-1; qq >= 0; qq--)
-				{	if (appFiles[qq][0] != '!' && appFiles[qq][0] != '?')
-						System.IO.File.Delete(appFiles[qq]);
+			{	for (index = appFiles.Length-1; index >= 0; index--)
+				{	if (appFiles[index][0] != '!' && appFiles[index][0] != '?')
+						System.IO.File.Delete(appFiles[index]);
 					else
-						if (appFiles[qq][0] == '?')
-					{	appFiles[qq] = appFiles[qq].Remove(0, 1);
-						System.IO.Directory.Delete(appFiles[qq]);
+						if (appFiles[index][0] == '?')
+					{	appFiles[index] = appFiles[index].Remove(0, 1);
+						System.IO.Directory.Delete(appFiles[index]);
 					}
 					else
-					{	appFiles[qq] = appFiles[qq].Remove(0, 1);
-						DelDir(appFiles[qq], true);
+					{	appFiles[index] = appFiles[index].Remove(0, 1);
+						DelDir(appFiles[index], true);
 					}
 				}
 			}

@@ -26,7 +26,7 @@ namespace RobinUninstall
 		// File word separator:
 		const char fileWordsSeparator = (char)29;
 		// Err message words separator:
-		const char errReadKeys	= (char)30,
+		const char errDelKeys	= (char)30,
 			errDelFiles	= (char)31;
 
 		/// <summary>
@@ -58,38 +58,38 @@ namespace RobinUninstall
 			{
 				f = new StreamReader( Application.StartupPath + @"\uninstall.script.ri" );
 				// The first script line is the program name shown in the label.
-				string buf1 = f.ReadLine();
-				appName = buf1;
+				string line = f.ReadLine();
+				appName = line;
 
-				buf1 = "";
-				string buf = "";
+				line = "";
+				string lines = "";
 
-				while( (buf1 = f.ReadLine()) != null )
+				while( (line = f.ReadLine()) != null )
 				{
 					// Lines before "[registry]" become the file list and lines after it the key
 					// list. filesToDel is assigned only when this marker line appears.
-					if( buf1 == "[registry]" )
+					if( line == "[registry]" )
 					{
-						if( buf.Length > 0 )
+						if( lines.Length > 0 )
 						{
-							buf = buf.Remove(buf.Length-1, 1 );
-							filesToDel = buf.Split(fileWordsSeparator);
+							lines = lines.Remove(lines.Length-1, 1 );
+							filesToDel = lines.Split(fileWordsSeparator);
 						} else {
 							filesToDel = new string[0];
 						}
-						buf = "";
+						lines = "";
 					} else {
 						// Each script line is stored followed by separator 29, so "a" then "b"
 						// becomes "a\x1Db\x1D". The trailing separator is dropped before
 						// splitting.
-						buf = buf + buf1 + fileWordsSeparator;
+						lines = lines + line + fileWordsSeparator;
 					}
 				}
 
-				if( buf.Length > 0 )
+				if( lines.Length > 0 )
 				{
-					buf = buf.Remove(buf.Length-1, 1 );
-					regToDel = buf.Split(fileWordsSeparator);
+					lines = lines.Remove(lines.Length-1, 1 );
+					regToDel = lines.Split(fileWordsSeparator);
 				}
 				f.Close();
 				f = null;
@@ -215,7 +215,7 @@ namespace RobinUninstall
 				// Error text is a chain of sections: a marker (30 for keys, 31 for files) followed
 				// by items, each ending in separator 29. Markers turn into headings and separators
 				// into line breaks.
-				errStr = errStr.Replace(errReadKeys.ToString(), "Ключи реестра, которые не удалились:\n"); 
+				errStr = errStr.Replace(errDelKeys.ToString(), "Ключи реестра, которые не удалились:\n"); 
 				errStr = errStr.Replace(errDelFiles.ToString(), "Файлы и каталоги, которые не удалились:\n"); 
 				errStr = errStr.Replace(fileWordsSeparator, '\n');
 				MessageBox.Show(this, "Удаление завершено.\n" + errStr, "Частичный успех");
@@ -305,7 +305,7 @@ namespace RobinUninstall
 				r.Close();	/* freed the keys */
 			} /*for */
 			if( badKeys != "" )
-				errStr = errStr + errReadKeys + badKeys;
+				errStr = errStr + errDelKeys + badKeys;
 		}
 		
 		private byte GetRegMode( string s, out string path )
