@@ -262,7 +262,7 @@ namespace RobinInstaller
 					}
 					tempFilesList += curDir + theEntry.Name + (char)29;
 					streamWriter = System.IO.File.Create(curDir + theEntry.Name);
-					int						size = 2084;
+					int						size;
 					byte[]					data = new byte[2048];
 					while (true)
 					{	size = s.Read(data, 0, data.Length);
@@ -284,8 +284,7 @@ namespace RobinInstaller
 				appName = sr.ReadLine();
 				appExe = sr.ReadLine();
 				appCLSID = sr.ReadLine();
-				string		tempStr = "";
-				tempStr = sr.ReadLine();
+				string		tempStr = sr.ReadLine();
 				sc_menu = tempStr.Split((char)29);
 				tempStr = sr.ReadLine();
 				// Registry entries may use '/' as the separator; GetRegNameAndVal splits on '\\'.
@@ -623,7 +622,7 @@ namespace RobinInstaller
 		int		CreateDesktopShortcut()
 		{	try
 			{	if (checkBox1.Checked)
-				{	IWshRuntimeLibrary.WshShell			wsh = new IWshRuntimeLibrary.WshShellClass() as IWshRuntimeLibrary.WshShell;
+				{	IWshRuntimeLibrary.WshShell			wsh = new IWshRuntimeLibrary.WshShellClass();
 					IWshRuntimeLibrary.IWshShortcut		sc;
 					sc = wsh.CreateShortcut(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) +
 														@"\Запуск " + appName + ".lnk") as IWshRuntimeLibrary.IWshShortcut;
@@ -649,7 +648,7 @@ namespace RobinInstaller
 					shortcutList = "!" + menuDir + (char)29;
 				else
 					shortcutList = "?" + menuDir + (char)29;
-				IWshRuntimeLibrary.WshShell			wsh = new IWshRuntimeLibrary.WshShellClass() as IWshRuntimeLibrary.WshShell;
+				IWshRuntimeLibrary.WshShell			wsh = new IWshRuntimeLibrary.WshShellClass();
 				IWshRuntimeLibrary.IWshShortcut		sc;
 				for (int i = 0; i < sc_menu.Length; i++)
 				{	sc_menu[i] = ApplyMetaWord(sc_menu[i]);
@@ -722,12 +721,12 @@ namespace RobinInstaller
 					{	tempDir = appDir + theEntry.Name.Substring(0, theEntry.Name.LastIndexOf('\\'));
 						if (!System.IO.Directory.Exists(tempDir))
 						{	System.IO.Directory.CreateDirectory(tempDir);
-							files += "!" + tempDir + ((char)29).ToString();
+							files += "!" + tempDir + (char)29;
 						}
 					}
 					files += appDir + theEntry.Name + (char)29;
 					streamWriter = System.IO.File.Create(appDir + theEntry.Name);
-					int						size = 2084;
+					int						size;
 					byte[]					data = new byte[2048];
 					while (true)
 					{	size = s.Read(data, 0, data.Length);

@@ -58,10 +58,9 @@ namespace RobinUninstall
 			{
 				f = new StreamReader( Application.StartupPath + @"\uninstall.script.ri" );
 				// The first script line is the program name shown in the label.
-				string line = f.ReadLine();
-				appName = line;
+				appName = f.ReadLine();
 
-				line = "";
+				string line;
 				string lines = "";
 
 				while( (line = f.ReadLine()) != null )
